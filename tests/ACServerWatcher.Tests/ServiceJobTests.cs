@@ -35,7 +35,7 @@ namespace AcServerWatcher.Tests
             Directory.CreateDirectory(Path.Combine(m_dir, "scm"));
             Environment.SetEnvironmentVariable("SCM_STANDIN_DIR", Path.Combine(m_dir, "scm"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(m_dir, "ev"));
-            File.WriteAllText(Path.Combine(m_dir, "scm", "AccessServer"), "Stopped\n");
+            SetStatus("Stopped");
             Directory.CreateDirectory(Path.GetDirectoryName(m_configFile));
             m_server.Start();
         }
@@ -55,9 +55,15 @@ namespace AcServerWatcher.Tests
             m_watcher.Begin();
         }
 
-        protected string Status(string service = "AccessServer")
+        protected string Status()
         {
-            return File.ReadAllLines(Path.Combine(m_dir, "scm", service))[0];
+            return File.ReadAllLines(Path.Combine(m_dir, "scm", "AccessServer"))[0];
+        }
+
+        /// <summary>Sets AccessServer's status by hand, as the README registers it.</summary>
+        protected void SetStatus(string status)
+        {
+            File.WriteAllText(Path.Combine(m_dir, "scm", "AccessServer"), status + "\n");
         }
 
         protected string Log()
@@ -145,7 +151,7 @@ namespace AcServerWatcher.Tests
             m_server.Stop();
             WaitFor(() => Status() == "Stopped", "AccessServer Stopped");
             // Further failed probes log nothing more; a restart in between makes each one stop it again.
-            File.WriteAllText(Path.Combine(m_dir, "scm", "AccessServer"), "Running\n");
+            SetStatus("Running");
             WaitFor(() => Status() == "Stopped", "AccessServer Stopped again");
             Assert.Equal(1, Count(Unreachable));
             m_server.Start();
@@ -157,10 +163,10 @@ namespace AcServerWatcher.Tests
         public void RefusedLoginWarnsOnceAndStopsService()
         {
             WriteSettings(password: "errada");
-            File.WriteAllText(Path.Combine(m_dir, "scm", "AccessServer"), "Running\n");
+            SetStatus("Running");
             StartWatcher();
             WaitFor(() => Status() == "Stopped", "AccessServer Stopped");
-            File.WriteAllText(Path.Combine(m_dir, "scm", "AccessServer"), "Running\n");
+            SetStatus("Running");
             WaitFor(() => Status() == "Stopped", "AccessServer Stopped again");
             Assert.Equal(1, Count(Unreachable));
             Assert.Contains("Login failed for user 'watcher'.", Log());
@@ -173,7 +179,7 @@ namespace AcServerWatcher.Tests
             StartWatcher();
             WaitFor(() => Count("Reestabelecida") == 1, "Reestabelecida");
             m_watcher.End();
-            File.WriteAllText(Path.Combine(m_dir, "scm", "AccessServer"), "Stopped\n");
+            SetStatus("Stopped");
             Thread.Sleep(2500);
             Assert.Equal("Stopped", Status());
         }
