@@ -31,6 +31,8 @@ namespace AcServerWatcher
         /// </summary>
         private bool m_onerror = false;
         private string m_settingsdir = "";
+        /// <summary>Set by OnStop so that a tick still running does not start the timer again.</summary>
+        private bool m_stopped = false;
 
         private string m_sqlserver = "", m_sqllogin = "", m_sqlpwd = "", m_dbname = "master";
         private string m_servicename = "";
@@ -81,92 +83,117 @@ namespace AcServerWatcher
             // seconds and a start or stop waits up to 10 s more; the timer is restarted at the end
             // of the handler.
             m_timcheck.Stop();
-            // Example with m_intervalo 10: after a probe ends at t = 0 s, ticks before t = 10 s
-            // fall through and the first tick at or after 10 s probes again.
-            if ((DateTime.Now - m_lastTimeCheck).TotalSeconds >= m_intervalo)
+            try
             {
-                SqlConnectionStringBuilder SQLCon = new SqlConnectionStringBuilder();
-                SQLCon.DataSource = m_sqlserver;
-                SQLCon.InitialCatalog = m_dbname;
-                SQLCon.UserID = m_sqllogin;
-                SQLCon.Password = m_sqlpwd;
-                SQLCon.ConnectTimeout = m_timeout;
-                string ConStr = SQLCon.ConnectionString;
-                SqlConnection SQLc = new SqlConnection(ConStr);
-                try
+                // Example with m_intervalo 10: after a probe ends at t = 0 s, ticks before t = 10 s
+                // fall through and the first tick at or after 10 s probes again.
+                if ((DateTime.Now - m_lastTimeCheck).TotalSeconds >= m_intervalo)
                 {
-                    SQLc.Open();
-                    SqlCommand cmd1 = new SqlCommand();
-                    cmd1.CommandText = "Select Count(*) as Contagem from sysobjects";
-                    cmd1.Connection = SQLc;
-                    SqlDataReader rd = cmd1.ExecuteReader();
-                    if (rd.Read())
+                    SqlConnectionStringBuilder SQLCon = new SqlConnectionStringBuilder();
+                    SQLCon.DataSource = m_sqlserver;
+                    SQLCon.InitialCatalog = m_dbname;
+                    SQLCon.UserID = m_sqllogin;
+                    SQLCon.Password = m_sqlpwd;
+                    SQLCon.ConnectTimeout = m_timeout;
+                    string ConStr = SQLCon.ConnectionString;
+                    SqlConnection SQLc = new SqlConnection(ConStr);
+                    try
                     {
-                        int QtdTabelas = int.Parse(rd["contagem"].ToString());
+                        SQLc.Open();
+                        SqlCommand cmd1 = new SqlCommand();
+                        cmd1.CommandText = "Select Count(*) as Contagem from sysobjects";
+                        cmd1.Connection = SQLc;
+                        SqlDataReader rd = cmd1.ExecuteReader();
+                        if (rd.Read())
+                        {
+                            int QtdTabelas = int.Parse(rd["contagem"].ToString());
                         
-                    }
-                    rd.Close();
-                    rd.Dispose();
-                    cmd1.Dispose();
-                    SQLc.Close();
-                    try
-                    {
-                        // ServiceController caches Status from its last query, so Refresh is
-                        // needed before each read; without it a stale state would decide whether
-                        // to start.
-                        srvCont.ServiceName = m_servicename;
-                        srvCont.Refresh();
-                        if (srvCont.Status != ServiceControllerStatus.Running && srvCont.Status != ServiceControllerStatus.StartPending)
+                        }
+                        rd.Close();
+                        rd.Dispose();
+                        cmd1.Dispose();
+                        SQLc.Close();
+                        try
                         {
-                            srvCont.Start();
-                            // WaitForStatus throws once 10 s pass without Running; the catch below
-                            // logs it, and m_onerror stays set because the next line is skipped.
-                            srvCont.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 10));
-                            m_onerror = false;
-                            evWriter.WriteEntry(string.Format("Ligação ao SQL Server {0} Reestabelecida", m_sqlserver),EventLogEntryType.Information);
+                            // ServiceController caches Status from its last query, so Refresh is
+                            // needed before each read; without it a stale state would decide whether
+                            // to start.
+                            srvCont.ServiceName = m_servicename;
+                            srvCont.Refresh();
+                            if (srvCont.Status != ServiceControllerStatus.Running && srvCont.Status != ServiceControllerStatus.StartPending)
+                            {
+                                srvCont.Start();
+                                // WaitForStatus throws once 10 s pass without Running; the catch below
+                                // logs it, and m_onerror stays set because the next line is skipped.
+                                srvCont.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 10));
+                                m_onerror = false;
+                                evWriter.WriteEntry(string.Format("Ligação ao SQL Server {0} Reestabelecida", m_sqlserver),EventLogEntryType.Information);
+                            }
+                        }
+                        catch(Exception serv_ex)
+                        {
+                            evWriter.WriteEntry(string.Format("Erro ao parar Serviço {0} \r\nDetalhes: {1}", m_servicename,serv_ex.Message),EventLogEntryType.Error);   
                         }
                     }
-                    catch(Exception serv_ex)
+                    catch (SqlException sqlex)
                     {
-                        evWriter.WriteEntry(string.Format("Erro ao parar Serviço {0} \r\nDetalhes: {1}", m_servicename,serv_ex.Message),EventLogEntryType.Error);   
-                    }
-                }
-                catch (SqlException sqlex)
-                {
-                    // Only the first failure of an outage is logged; later failed probes still run
-                    // the stop check below.
-                    if (!m_onerror)
-                    {
-                        evWriter.WriteEntry(string.Format("Não foi possível estabelecer uma conecção ao SQL Server \r\nDetalhes:{1}", m_servicename, sqlex.Message), EventLogEntryType.Warning);
-                        m_onerror = true;
-                    }
-                    try
-                    {
-                        srvCont.ServiceName = m_servicename;
-                        srvCont.Refresh();
-                        if (srvCont.Status != ServiceControllerStatus.Stopped && srvCont.Status != ServiceControllerStatus.StopPending)
+                        // Only the first failure of an outage is logged; later failed probes still run
+                        // the stop check below.
+                        if (!m_onerror)
                         {
-                            srvCont.Stop();
-                            srvCont.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 10));
+                            evWriter.WriteEntry(string.Format("Não foi possível estabelecer uma conecção ao SQL Server \r\nDetalhes:{1}", m_servicename, sqlex.Message), EventLogEntryType.Warning);
+                            m_onerror = true;
+                        }
+                        try
+                        {
+                            srvCont.ServiceName = m_servicename;
+                            srvCont.Refresh();
+                            if (srvCont.Status != ServiceControllerStatus.Stopped && srvCont.Status != ServiceControllerStatus.StopPending)
+                            {
+                                srvCont.Stop();
+                                srvCont.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 10));
+                            }
+                        }
+                        catch (Exception serv_ex)
+                        {
+                            evWriter.WriteEntry(string.Format("Erro ao parar Serviço {0} \r\n Detalhes: {1}", m_servicename,serv_ex.Message), EventLogEntryType.Error);
                         }
                     }
-                    catch (Exception serv_ex)
+                    finally
                     {
-                        evWriter.WriteEntry(string.Format("Erro ao parar Serviço {0} \r\n Detalhes: {1}", m_servicename,serv_ex.Message), EventLogEntryType.Error);
+                        // A query that fails after Open would otherwise keep the connection out of
+                        // the pool; closing an unopened or closed connection does nothing.
+                        SQLc.Close();
                     }
+                    // Taken after the probe and any start or stop wait, so the interval counts from
+                    // the end of the last probe; with m_intervalo 10 and a connect that times out
+                    // after 10 s, probes begin about 20 s apart.
+                    m_lastTimeCheck = DateTime.Now;
                 }
-                // Taken after the probe and any start or stop wait, so the interval counts from
-                // the end of the last probe; with m_intervalo 10 and a connect that times out
-                // after 10 s, probes begin about 20 s apart.
-                m_lastTimeCheck = DateTime.Now;
             }
-            m_timcheck.Start();
+            finally
+            {
+                // Runs even when the probe throws something other than a SqlException, such as
+                // an InvalidOperationException from Open or a failed event log write, so probing
+                // goes on; once OnStop has run, the timer stays stopped.
+                lock (m_timcheck)
+                {
+                    if (!m_stopped)
+                    {
+                        m_timcheck.Start();
+                    }
+                }
+            }
         }
         protected override void OnStop()
         {
             if (m_timcheck != null)
             {
-                m_timcheck.Stop();
+                lock (m_timcheck)
+                {
+                    m_stopped = true;
+                    m_timcheck.Stop();
+                }
             }
             
         }
@@ -214,7 +241,7 @@ namespace AcServerWatcher
 			catch { }
 			// If the folder steps threw, ALLINST is still null, so building the path below throws
 			// and the outer catch skips reading entirely.
-			XmlTextReader _xmlreader;
+			XmlTextReader _xmlreader = null;
             try
             {
                 _xmlreader = new XmlTextReader(string.Format(@"{0}\ACWatcherConfig.xml",ALLINST.FullName));
@@ -318,6 +345,11 @@ namespace AcServerWatcher
             }
             catch (Exception)
             {
+                // A malformed file throws from Read, past the Close above.
+                if (_xmlreader != null)
+                {
+                    _xmlreader.Close();
+                }
             }
         }
         /// <summary>

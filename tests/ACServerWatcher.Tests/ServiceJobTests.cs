@@ -1,9 +1,11 @@
 using System;
 using System.Collections;
 using System.Configuration.Install;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using System.Threading;
 using SqlServerStandIn;
@@ -57,7 +59,8 @@ namespace AcServerWatcher.Tests
 
         protected string Status()
         {
-            return File.ReadAllLines(Path.Combine(m_dir, "scm", "AccessServer"))[0];
+            // Read as text, since the stand-in may be rewriting the file at that moment and leave it empty.
+            return File.ReadAllText(Path.Combine(m_dir, "scm", "AccessServer")).Split('\n')[0];
         }
 
         /// <summary>Sets AccessServer's status by hand, as the README registers it.</summary>
@@ -170,6 +173,38 @@ namespace AcServerWatcher.Tests
             WaitFor(() => Status() == "Stopped", "AccessServer Stopped again");
             Assert.Equal(1, Count(Unreachable));
             Assert.Contains("Login failed for user 'watcher'.", Log());
+        }
+
+        [Fact]
+        public void FailingQueryStopsServiceAndReturnsConnectionToPool()
+        {
+            WriteSettings();
+            StartWatcher();
+            WaitFor(() => Status() == "Running", "AccessServer Running");
+            using (SqlConnection con = new SqlConnection("Data Source=127.0.0.1," + m_server.Port + ";User ID=watcher;Password=s3cret;Pooling=false"))
+            {
+                con.Open();
+                new SqlCommand("DROP VIEW sysobjects", con).ExecuteNonQuery();
+            }
+            WaitFor(() => Status() == "Stopped", "AccessServer Stopped");
+            SetStatus("Running");
+            WaitFor(() => Status() == "Stopped", "AccessServer Stopped again");
+            Assert.Equal(1, Count(Unreachable));
+            // Each failed query that kept its connection would leave one more open at the server.
+            Assert.Equal(1, IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                .Count(c => c.LocalEndPoint.Port == m_server.Port && c.State == TcpState.Established));
+        }
+
+        [Fact]
+        public void FailingEventLogDoesNotEndProbing()
+        {
+            WriteSettings();
+            StartWatcher();
+            Directory.Delete(Path.Combine(m_dir, "ev"), true);
+            File.WriteAllText(Path.Combine(m_dir, "ev"), "");
+            WaitFor(() => Status() == "Running", "AccessServer Running");
+            SetStatus("Stopped");
+            WaitFor(() => Status() == "Running", "AccessServer Running again");
         }
 
         [Fact]
